@@ -157,22 +157,21 @@ public sealed class Relay
         if (!context.WebSockets.IsWebSocketRequest) { context.Response.StatusCode = 400; return; }
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         var token = (await Read(socket))?["token"]?.GetValue<string>() ?? "";
-        await gate.WaitAsync();
-        if (!tokens.TryGetValue(token, out var device))
+        var device = await Locked(async () =>
         {
-            gate.Release();
+            if (!tokens.TryGetValue(token, out var known)) { return null; }
+            known.Sockets.Add(socket);
+            await Push([socket], new JsonObject { ["type"] = "ready" });
+            await PushDevices(known.Account);
+            known.Pending.RemoveAll(m => m["expires"]!.GetValue<long>() < DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            foreach (var item in known.Pending) { await Push([socket], Message(item)); }
+            return known;
+        });
+        if (device == null)
+        {
             await socket.CloseAsync((WebSocketCloseStatus)4001, "登录已失效", CancellationToken.None);
             return;
         }
-        try
-        {
-            device.Sockets.Add(socket);
-            await Push([socket], new JsonObject { ["type"] = "ready" });
-            await PushDevices(device.Account);
-            device.Pending.RemoveAll(m => m["expires"]!.GetValue<long>() < DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            foreach (var item in device.Pending) { await Push([socket], Message(item)); }
-        }
-        finally { gate.Release(); }
         try
         {
             while (await Read(socket) is { } frame)

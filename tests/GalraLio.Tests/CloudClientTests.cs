@@ -169,9 +169,11 @@ public sealed class CloudClientTests(RelayFixture relay) : IClassFixture<RelayFi
         var file = NewFile();
         var copy = NewFile();
         var stale = NewFile();
+        var dead = NewFile();
         using var client = await LoggedIn(file);
         File.Copy(file, copy);
         File.Copy(file, stale);
+        File.Copy(file, dead);
         using var online = Client(copy);
         online.Start();
         await Until(() => online.Online);
@@ -186,6 +188,11 @@ public sealed class CloudClientTests(RelayFixture relay) : IClassFixture<RelayFi
         later.Start();
         await Until(() => !later.LoggedIn);
         Assert.Equal("登录已失效，请重新登录", later.Status);
+        using var refused = Client(dead);
+        await refused.LogoutAsync();
+        Assert.False(refused.LoggedIn);
+        Assert.False(File.Exists(dead));
+        Assert.Equal("未登录", refused.Status);
     }
 
     [Fact]

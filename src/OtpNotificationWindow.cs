@@ -21,7 +21,7 @@ public sealed class OtpNotificationWindow : Window
         var area = SystemParameters.WorkArea;
         Left = area.Right - Width - 16;
         Top = area.Bottom - Height - 16;
-        var panel = new DockPanel { Margin = new Thickness(12), Background = new SolidColorBrush(Color.FromRgb(15, 23, 42)) };
+        var panel = new DockPanel { Margin = new Thickness(12), Background = new SolidColorBrush(Color.FromRgb(255, 255, 255)) };
         var body = new Border { Child = panel, Padding = new Thickness(20), Background = new SolidColorBrush(Color.FromRgb(255, 255, 255)), CornerRadius = new CornerRadius(18), BorderBrush = new SolidColorBrush(Color.FromRgb(215, 225, 240)), BorderThickness = new Thickness(1) };
         Content = new Border { Child = body, BorderBrush = new SolidColorBrush(Color.FromRgb(195, 210, 235)), BorderThickness = new Thickness(1), Background = new SolidColorBrush(Color.FromRgb(246, 248, 252)), CornerRadius = new CornerRadius(18) };
 
@@ -52,7 +52,7 @@ public sealed class OtpNotificationWindow : Window
 
         var animation = new DoubleAnimation(Height, 160, TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
         BeginAnimation(HeightProperty, animation);
-        button.Click += (_, _) => { Clipboard.SetText(code); Close(); };
+        button.Click += (_, _) => { try { Clipboard.SetText(code); Close(); } catch (System.Runtime.InteropServices.COMException) { } };
         close.Click += (_, _) => Close();
         Loaded += (_, _) => button.Focus();
     }

@@ -12,7 +12,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Markup;
 using System.Windows.Threading;
-using WinFormsTray = System.Windows.Forms.NotifyIcon;
+using NotifyIcon = System.Windows.Forms.NotifyIcon;
 
 namespace GalraLio;
 
@@ -61,9 +61,9 @@ public sealed class CloudWindow : Window
         var stop = Button("停止响铃", () => Find(id, "stop"), true);
         stop.IsEnabled = online && !busy;
         panel.Children.Add(stop);
-        var s = finderStates.GetValueOrDefault(id);
+        var state = finderStates.GetValueOrDefault(id);
         var hint = Text(!online ? "手机离线后不可寻找" : busy ? "正在联系手机" : finderErrors.GetValueOrDefault(id)
-            ?? s?["error"]?.GetValue<string>() ?? (ringing ? "正在响铃 · 30 秒自动停止" : "响铃与震动 · 30 秒自动停止"), 12);
+            ?? state?["error"]?.GetValue<string>() ?? (ringing ? "正在响铃 · 30 秒自动停止" : "响铃与震动 · 30 秒自动停止"), 12);
         hint.Margin = new Thickness(0, 8, 0, 0);
         panel.Children.Add(hint);
     }
@@ -83,7 +83,7 @@ public sealed class CloudWindow : Window
     private readonly TextBlock historyStatus = Text("", 12);
     private readonly ComboBox target = new() { MinWidth = 160, MinHeight = 40, DisplayMemberPath = "Label", SelectedValuePath = "Id" };
     private readonly DockPanel room = new();
-    private readonly WinFormsTray tray;
+    private readonly NotifyIcon tray;
     private readonly CheckBox notify = new() { Content = "消息提醒", IsChecked = true, VerticalAlignment = VerticalAlignment.Center };
     private bool quitting;
     private string historySignature = "";
@@ -95,7 +95,7 @@ public sealed class CloudWindow : Window
         Height = 720;
         MinWidth = 700;
         MinHeight = 580;
-        Background = B("#f3f5f8");
+        Background = Brush("#f3f5f8");
         FontFamily = new FontFamily("Microsoft YaHei UI");
         FontSize = 14;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -138,7 +138,7 @@ public sealed class CloudWindow : Window
             Render();
             await client.LoadHistoryAsync();
         }));
-        error.Foreground = B("#b91c1c");
+        error.Foreground = Brush("#b91c1c");
         error.Margin = new Thickness(0, 10, 0, 0);
         login.Children.Add(error);
         host.Children.Add(login);
@@ -190,7 +190,7 @@ public sealed class CloudWindow : Window
         }));
         chat.Children.Add(new ScrollViewer { Content = messages, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 18, 0, 0) });
 
-        tray = new WinFormsTray { Text = "fennotra-notify 云端版", Visible = true };
+        tray = new NotifyIcon { Text = "fennotra-notify 云端版", Visible = true };
         using (var stream = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/logo.png")).Stream)
         using (var bitmap = new System.Drawing.Bitmap(stream))
         {
@@ -253,7 +253,7 @@ public sealed class CloudWindow : Window
 
     private Button Button(string text, Func<Task> action, bool quiet = false)
     {
-        var button = new Button { Content = text, Padding = new Thickness(16, 11, 16, 11), MinHeight = 44, Margin = new Thickness(0, 8, 0, 0), Background = B(quiet ? "#e9eef7" : "#2563eb"), Foreground = quiet ? B("#2563eb") : Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+        var button = new Button { Content = text, Padding = new Thickness(16, 11, 16, 11), MinHeight = 44, Margin = new Thickness(0, 8, 0, 0), Background = Brush(quiet ? "#e9eef7" : "#2563eb"), Foreground = quiet ? Brush("#2563eb") : Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
         button.Click += async (_, _) =>
         {
             button.IsEnabled = false;
@@ -264,8 +264,8 @@ public sealed class CloudWindow : Window
         return button;
     }
 
-    private static Brush B(string color) => new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
-    private static TextBlock Text(string s, double size = 15) => new() { Text = s, FontSize = size, TextWrapping = TextWrapping.Wrap, Foreground = B("#1e293b") };
+    private static Brush Brush(string color) => new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
+    private static TextBlock Text(string s, double size = 15) => new() { Text = s, FontSize = size, TextWrapping = TextWrapping.Wrap, Foreground = Brush("#1e293b") };
     private void Restore() { Show(); WindowState = WindowState.Normal; Activate(); }
     private void Quit() { quitting = true; client.Dispose(); tray.Dispose(); Close(); }
 

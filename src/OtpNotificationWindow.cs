@@ -21,8 +21,8 @@ public sealed class OtpNotificationWindow : Window
         var area = SystemParameters.WorkArea;
         Left = area.Right - Width - 16;
         Top = area.Bottom - Height - 16;
-        var panel = new DockPanel { Margin = new Thickness(12), Background = new SolidColorBrush(Color.FromRgb(255, 255, 255)) };
-        var body = new Border { Child = panel, Padding = new Thickness(20), Background = new SolidColorBrush(Color.FromRgb(255, 255, 255)), CornerRadius = new CornerRadius(18), BorderBrush = new SolidColorBrush(Color.FromRgb(215, 225, 240)), BorderThickness = new Thickness(1) };
+        var panel = new DockPanel { Margin = new Thickness(12), Background = Brushes.White };
+        var body = new Border { Child = panel, Padding = new Thickness(20), Background = Brushes.White, CornerRadius = new CornerRadius(18), BorderBrush = new SolidColorBrush(Color.FromRgb(215, 225, 240)), BorderThickness = new Thickness(1) };
         Content = new Border { Child = body, BorderBrush = new SolidColorBrush(Color.FromRgb(195, 210, 235)), BorderThickness = new Thickness(1), Background = new SolidColorBrush(Color.FromRgb(246, 248, 252)), CornerRadius = new CornerRadius(18) };
 
         var close = new Button { Content = "×", Width = 26, Height = 26, Padding = new Thickness(0), FontSize = 13, Foreground = new SolidColorBrush(Color.FromRgb(200, 214, 236)), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand };
